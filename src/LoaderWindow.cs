@@ -128,15 +128,15 @@ public sealed partial class LoaderWindow : Window
         _message.Text="Sürüm kontrol ediliyor…";var signed=await _api.LatestAsync(ct);var release=ReleaseVerifier.Decode(signed);
 	    // Only these errors count as a damaged install; local stays null, so the block below
 	    // reinstalls. Any other exception ends the check.
-	    Release? local=null;try{local=await _installer.InstalledAsync(ct);}catch(Exception e) when(e is InvalidDataException or JsonException or CryptographicException){_message.Text="Dosyalar değişmiş; kurulum onarılıyor.";}
+	    Release? local=null;bool damaged=false;try{local=await _installer.InstalledAsync(ct);}catch(Exception e) when(e is InvalidDataException or JsonException or CryptographicException){damaged=true;_message.Text="Dosyalar değişmiş; kurulum onarılıyor.";}
         _version.Text="Güncel sürüm: "+release.Version+"\n"+release.Notes;
         // Versions compare by component, so 2.9.0 < 2.26.0 holds, unlike an ordinal string
         // comparison. Version.Parse throws on a malformed version.
         if(local is null||Version.Parse(local.Version)<Version.Parse(release.Version))
         {
-            // A requested check always installs; an automatic check with the option off only
-            // reports the new release.
-            if(!requested&&!(_automatic.IsChecked??false)){_message.Text="Yeni sürüm hazır; Sürümü kontrol et ile yükleyebilirsiniz.";return;}
+            // A requested check always installs and a damaged install is always repaired; an
+            // automatic check with the option off only reports the new release.
+            if(!requested&&!damaged&&!(_automatic.IsChecked??false)){_message.Text="Yeni sürüm hazır; Sürümü kontrol et ile yükleyebilirsiniz.";return;}
             _progress.Value=0;_progress.Visibility=Visibility.Visible;_cancel.Visibility=Visibility.Visible;_message.Text="Paket indiriliyor ve doğrulanıyor…";
             // The finally block hides the progress bar and cancel button after success,
             // cancellation or failure.
