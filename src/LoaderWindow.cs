@@ -1,14 +1,12 @@
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Pusula.Loader.Core;
-using PasswordBox = System.Windows.Controls.PasswordBox;
 namespace Pusula.Loader;
 public sealed partial class LoaderWindow : Window
 {
@@ -30,7 +28,7 @@ public sealed partial class LoaderWindow : Window
     private readonly bool _preview;
     public LoaderWindow(bool preview = false)
     {
-        _preview = preview; _installer = new UpdateInstaller(Path.Combine(_home, "app"));
+        _preview = preview; _installer = new(Path.Combine(_home, "app"));
 	    Title="PUSULA Loader · Dümen sende"; Width=960; Height=660; MinWidth=660; MinHeight=540;
 	    // A failed or empty load leaves automatic updates on.
 	    if (!preview) try { _automatic.IsChecked = SecureStore.Load<Preferences>(Path.Combine(_home, "preferences.bin"))?.AutoUpdate ?? true; } catch { }
