@@ -54,9 +54,9 @@ public sealed partial class LoaderWindow : Window
         Label(_login,"Kullanıcı adı"); _login.Children.Add(_username);Label(_login,"Parola");_login.Children.Add(_password);
         _loginButton.Style=(Style)FindResource("Primary");_loginButton.Margin=new(0,20,0,8);_login.Children.Add(_loginButton);
         // Visibility is decided once, from whether the record exists when the window is built.
-        var desktop=new Button{Content="Bu bilgisayardaki yöneticiyle giriş",Visibility=File.Exists(_bootstrap)?Visibility.Visible:Visibility.Collapsed};
-        desktop.Click += async (_, _) => await Run(async ct => { var admin = SecureStore.Load<BootstrapLogin>(_bootstrap) ?? throw new IOException("Yönetici kaydı bulunamadı."); await Login(admin.Username, admin.Password, ct); });
-        _login.Children.Add(desktop); var adminInfo=new Button{Content="Web yönetici bilgilerim",Visibility=File.Exists(_bootstrap)?Visibility.Visible:Visibility.Collapsed};adminInfo.Click += (_, _) => ShowAdminCredentials(); _login.Children.Add(adminInfo);
+        var adminLogin=new Button{Content="Bu bilgisayardaki yöneticiyle giriş",Visibility=File.Exists(_bootstrap)?Visibility.Visible:Visibility.Collapsed};
+        adminLogin.Click += async (_, _) => await Run(async ct => { var admin = SecureStore.Load<BootstrapLogin>(_bootstrap) ?? throw new IOException("Yönetici kaydı bulunamadı."); await Login(admin.Username, admin.Password, ct); });
+        _login.Children.Add(adminLogin); var adminInfo=new Button{Content="Web yönetici bilgilerim",Visibility=File.Exists(_bootstrap)?Visibility.Visible:Visibility.Collapsed};adminInfo.Click += (_, _) => ShowAdminCredentials(); _login.Children.Add(adminInfo);
         _login.Children.Add(new TextBlock{Text="Oyun hesabından bağımsız PUSULA girişi.",FontSize=11,Margin=new(0,12,0,0),TextWrapping=TextWrapping.Wrap,Foreground=new SolidColorBrush(Color.FromRgb(147,173,176))});
         _ready.Visibility=Visibility.Collapsed;_ready.Children.Add(_account);_ready.Children.Add(_version);
         _open.Style=(Style)FindResource("Primary");_ready.Children.Add(_open);_ready.Children.Add(_update);_ready.Children.Add(_automatic);
